@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Reflection;
 using System.ComponentModel;
 using System.Threading.Tasks;
+using KeyLibrary.New;
 
 namespace KeyLibrary
 {
@@ -334,7 +335,7 @@ namespace KeyLibrary
         private readonly DateTime now;
         private readonly DateTime? appBuildDate;
         private readonly WebActivator webActivator;
-        private readonly Func<LicenseFileReadResult> readLicenseFile;
+        private readonly Func<ReadLicenseFileResult> readLicenseFile;
         private readonly Func<string, LicenseFileWriteResult> writeLicenseFile;
         private readonly Func<string> readClipboard;
         private readonly Action<string> writeClipboard;
@@ -345,7 +346,7 @@ namespace KeyLibrary
         private ActivationCode ActivationCode { get; set; }
         private LicenseManagementScreens? PreviousScreen { get; set; }
 
-        public LicenseManagementViewModel(Products product, string productDisplayName, DateTime now, DateTime? appBuildDate, WebActivator webActivator, Func<LicenseFileReadResult> readLicenseFile, Func<string, LicenseFileWriteResult> writeLicenseFile, Func<string> readClipboard, Action<string> writeClipboard, Action<string> openUrl, Action<LogRequest> log, string version)
+        public LicenseManagementViewModel(Products product, string productDisplayName, DateTime now, DateTime? appBuildDate, WebActivator webActivator, Func<ReadLicenseFileResult> readLicenseFile, Func<string, LicenseFileWriteResult> writeLicenseFile, Func<string> readClipboard, Action<string> writeClipboard, Action<string> openUrl, Action<LogRequest> log, string version)
         {
             if (productDisplayName == null) { throw new ArgumentNullException(nameof(productDisplayName)); }
             if (webActivator == null) { throw new ArgumentNullException(nameof(webActivator)); }
@@ -635,7 +636,7 @@ namespace KeyLibrary
         private Tuple<LicenseKey, string> getStoredKey()
         {
             var oldLicenseFile = readLicenseFile();
-            if (oldLicenseFile == null || !oldLicenseFile.WasReadSuccessful)
+            if (oldLicenseFile == null || oldLicenseFile.FileContents == null)
             {
                 return Tuple.Create<LicenseKey, string>(null, null);
             }

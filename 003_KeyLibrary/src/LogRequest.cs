@@ -12,12 +12,12 @@ namespace KeyLibrary
         public string Message { get; }
         public bool IsError { get; }
 
-        public LogRequest(string message, bool isError)
+        public LogRequest(string message, bool addToExceptionLog = false)
         {
             // Message must never be null; empty is allowed.
             if (message == null) { throw new ArgumentNullException(nameof(message)); }
             Message = message;
-            IsError = isError;
+            IsError = addToExceptionLog;
         }
     }
 }
