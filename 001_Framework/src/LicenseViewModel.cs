@@ -315,7 +315,7 @@ namespace Framework
                 using var payload = new StringContent( parametersJson, System.Text.Encoding.UTF8, "application/json");
                 try
                 {
-                    HttpResponseMessage response = await httpClient.PostAsync("https://vendor.example/api/v1/activatedKeys", payload, token);
+                    HttpResponseMessage response = await httpClient.PostAsync((Environment.GetEnvironmentVariable("BELROVEL_SERVER_URL") ?? "https://vendor.example") + "/api/v1/activatedKeys", payload, token);
                     string body = await response.Content.ReadAsStringAsync();
 
                     try
@@ -379,7 +379,7 @@ namespace Framework
                 using var payload = new StringContent( parametersJson, System.Text.Encoding.UTF8, "application/json");
                 try
                 {
-                    HttpResponseMessage response = await httpClient.PostAsync("https://vendor.example/api/v1/subscription", payload, token);
+                    HttpResponseMessage response = await httpClient.PostAsync((Environment.GetEnvironmentVariable("BELROVEL_SERVER_URL") ?? "https://vendor.example") + "/api/v1/subscription", payload, token);
                     string body = await response.Content.ReadAsStringAsync();
 
                     try

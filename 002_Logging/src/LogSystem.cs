@@ -21,7 +21,7 @@ using Serilog.Sinks.SystemConsole.Themes;
 namespace Logging {
 	
 	internal class LogSystem {
-		private const string SubmitLogsEndpoint = "https://usagedata.example/api/SubmitLogs";
+		private static string SubmitLogsEndpoint => (Environment.GetEnvironmentVariable("BELROVEL_SERVER_URL") ?? "https://usagedata.example") + "/api/SubmitLogs";
 
 		private const RollingInterval LogFileRollingInterval = RollingInterval.Hour;
 		private const long LogFileMaxBytesUncompressed = 5 * 1024 * 1024;

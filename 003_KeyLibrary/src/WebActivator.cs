@@ -8,7 +8,7 @@ namespace KeyLibrary
 {
     public class WebActivator
     {
-        private string Url { get; } = "https://keys.example/api/v1/activatedKeys";
+        private string Url => (Environment.GetEnvironmentVariable("BELROVEL_SERVER_URL") ?? "https://keys.example") + "/api/v1/activatedKeys";
 
         /// <summary>
         /// Posts the key, name and email as JSON and maps the reply to a result. Null inputs are
