@@ -6,7 +6,7 @@ using System.Threading;
 using Serilog.Core;
 using Serilog;
 using KeyLibrary;
-using Framework.Logging;
+using Logging;
 using Framework.Views;
 using Serilog.Events;
 
