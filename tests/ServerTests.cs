@@ -71,7 +71,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public async Task WithoutAServer_ActivationFails_AndLogsWaitInPending()
+        public async Task WithoutAServer_ActivationFails_AndLogsWaitInPendingForTheNextSession()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -84,8 +84,17 @@ namespace Security.Tests
             var logSystem = new LogSystem(dir, null, null, "machine", "SPV", true, null);
             logSystem.Logger.Information("kept event");
             await logSystem.StopAndFlush(CancellationToken.None);
-            Assert.Contains("kept event", LogSystemTests.Gunzip(Directory.GetFiles(Path.Combine(dir, "pending")).Single()));
+            string pending = Directory.GetFiles(Path.Combine(dir, "pending")).Single();
+            Assert.Contains("kept event", LogSystemTests.Gunzip(pending));
             Assert.Empty(Directory.GetFiles(Path.Combine(dir, "archive")));
+
+            // the next session, with the server back, sends the backlog
+            Environment.SetEnvironmentVariable("BELROVEL_SERVER_URL", server.Urls.Single());
+            var nextLogSystem = new LogSystem(dir, null, null, "machine", "SPV", true, null);
+            string sessionId = Path.GetFileName(pending).Split('_')[0];
+            await WaitUntil(() => File.Exists(Path.Combine(dir, "archive", Path.GetFileName(pending))));
+            Assert.Contains("kept event", LogSystemTests.Gunzip(Path.Combine(received, sessionId, "0")));
+            await nextLogSystem.StopAndFlush(new CancellationTokenSource(5000).Token);
         }
     }
 }
