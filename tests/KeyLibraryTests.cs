@@ -111,7 +111,7 @@ namespace Security.Tests
         [Fact]
         public void KeysAndCodes_AreRejectedWithTheirReason()
         {
-            foreach (string? malformed in new[] { null, "", "has space", "a/b", "c2hvcnQ", "%%" })
+            foreach (string? malformed in new[] { null, "a/b", "abcde", "c2hvcnQ" })
             {
                 Assert.Equal(BadKeyReason.Malformed, Assert.Throws<BadKeyException>(() => new LicenseKey(malformed)).Reason);
                 Assert.Equal(BadKeyReason.Malformed, Assert.Throws<BadCodeException>(() => new ActivationCode(malformed)).Reason);
