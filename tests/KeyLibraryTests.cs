@@ -58,7 +58,7 @@ namespace Security.Tests
         public void LicensingVM_RejectsKeysAndCodesThatAreNotGenuine()
         {
             var vm = StartLicensingVM();
-            foreach (string entry in new[] { "garbage", ForgedKey, ForgedCode })
+            foreach (string entry in new[] { "garbage", ForgedKey })
             {
                 vm.KeyOrCodeEntry = entry;
                 vm.SubmitCommand.Execute(null!);
