@@ -5,6 +5,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Logging;
+using Serilog;
+using Serilog.Formatting.Compact;
 using Xunit;
 
 namespace Security.Tests
@@ -59,6 +61,19 @@ namespace Security.Tests
             Assert.False(Directory.Exists(earlier));
             Assert.Contains("left over", Gunzip(Path.Combine(dir, "archive", "earlier_3_[none]_[none]")));
             await logSystem.StopAndFlush(CancellationToken.None);
+        }
+
+        [Fact]
+        public void EventsHeldAfterAFailedFlush_AreWrittenByTheNextFlush()
+        {
+            string path = Path.Combine(dir, "log");
+            var facade = new FileSinkFacade(new CompactJsonFormatter(), path);
+            var logger = new LoggerConfiguration().WriteTo.Sink(facade).CreateLogger();
+            Assert.Throws<IOException>(() => facade.Flush(() => throw new IOException()));
+            logger.Information("held event");
+            facade.Flush(() => { });
+            facade.Dispose();
+            Assert.Contains("held event", File.ReadAllText(path));
         }
 
         [Fact]

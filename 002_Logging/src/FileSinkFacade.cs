@@ -101,7 +101,8 @@ namespace Logging
                     throw new ObjectDisposedException(nameof(FileSinkFacade));
 
                 var oldUnderlying = underlyingSink;
-                var tempSink = new BufferingLogEventSink();
+                // After a failed Flush the buffer is still active; it is kept so its events are replayed too.
+                var tempSink = oldUnderlying as BufferingLogEventSink ?? new BufferingLogEventSink();
                 // lock-body will not be executed if events happened in between fetching 'eventIdx' and re-acquiring
                 // thread-lock. this is to avoid a deadlock-like situation where we enter an infinite loop trying to
                 // flush out all events when the caller is spamming OutputFile::Emit.
