@@ -692,7 +692,7 @@ namespace Logging {
 				try {
 					Stopwatch stopwatch = Stopwatch.StartNew();
 					using(msg) {
-						using(HttpResponseMessage response = await client.SendAsync(msg).ConfigureAwait(false)) {
+						using(HttpResponseMessage response = await client.SendAsync(msg, token).ConfigureAwait(false)) {
 							stopwatch.Stop();
 							
 							lock(transmissionSyncRoot) {
