@@ -105,7 +105,7 @@ namespace Logging
                 var tempSink = oldUnderlying as BufferingLogEventSink ?? new BufferingLogEventSink();
                 // lock-body will not be executed if events happened in between fetching 'eventIdx' and re-acquiring
                 // thread-lock. this is to avoid a deadlock-like situation where we enter an infinite loop trying to
-                // flush out all events when the caller is spamming OutputFile::Emit.
+                // flush out all events when the caller is spamming Emit.
                 lock (sinkSyncRoot)
                 {
                     // Skips the whole pause when more events arrived than the caller saw. Example:

@@ -399,14 +399,14 @@ namespace Logging {
 			// Compress into a scratch file named "temp" and move it into place afterwards, so the
 			// pending and archive directories only ever hold complete gzip files. Session scans
 			// skip "temp" for the same reason.
-			string addendumPath = Path.Combine(Path.GetDirectoryName(sourcePath) ?? throw new Exception("impossible"), "temp");
+			string tempPath = Path.Combine(Path.GetDirectoryName(sourcePath) ?? throw new Exception("impossible"), "temp");
 			
 			using(FileStream sourceStream = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read))
-			using(FileStream destStream = new FileStream(addendumPath, FileMode.Create, FileAccess.Write, FileShare.None))
+			using(FileStream destStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None))
 			using(GZipStream gzipStream = new GZipStream(destStream, CompressionLevel.Optimal)) {
 				sourceStream.CopyTo(gzipStream);
 			}
-			File.Move(addendumPath, destPath);
+			File.Move(tempPath, destPath);
 			
 			if(transmit) {
 				bool channelIsOpen;
@@ -581,10 +581,10 @@ namespace Logging {
 					}
 						
 					Debug.WriteLine("sending new log " + newLogFileName);
-					(string? licenseKey, string? activationId, string logSessionId, string messageIdx) = decodeFileName(newLogFileName);
+					(string? licenseKey, string? activationId, string logSessionId, string fileIdx) = decodeFileName(newLogFileName);
 						
 					logsToSend.Clear();
-					logsToSend.Add((fileIdx: messageIdx, path: newLog));
+					logsToSend.Add((fileIdx: fileIdx, path: newLog));
 					(string, HttpRequestMessage) generateSendLogsMsg() => generateSendNewLogsMsg(licenseKey, activationId, machineId, productId, logSessionId, logsToSend);
 
 					if(newLogCount > 0) {
@@ -615,8 +615,8 @@ namespace Logging {
 				token.ThrowIfCancellationRequested();
 				
 				DirectoryInfo dirInfo = new DirectoryInfo(pendingTransmissionDir);
-				// Takes at most 500 pending files per pass, ordered by session, index, identity
-				// and then creation time. The stack pops them in reverse of that order.
+				// Takes at most 500 pending files per pass, ordered by session, licence key,
+				// activation id and then creation time. The stack pops them in reverse of that order.
 				IEnumerable<FileInfo> backlogSegmentFiles = dirInfo.EnumerateFiles().Take(BacklogSegmentMaxItems).OrderBy(info => info, new FileInfoComparer());
 				Stack<FileInfo> backlogSegment = new Stack<FileInfo>(backlogSegmentFiles);
 				List<FileInfo> backlogChunk = new List<FileInfo>();
@@ -733,13 +733,13 @@ namespace Logging {
 			return string.Join(fileNameFieldSepStr, new[] { sessionId, fileIdx, licenseKey ?? "[none]", activationId ?? "[none]" });
 		}
 
-		private static (string? licenseKey, string? activationId, string sessionId, string messageIdx) decodeFileName(string fileName) {
+		private static (string? licenseKey, string? activationId, string sessionId, string fileIdx) decodeFileName(string fileName) {
 			string[] parts = fileName.Split(fileNameFieldSep);
 			return (
 				licenseKey: parts[2] == "[none]" ? null : parts[2],
 				activationId: parts[3] == "[none]" ? null : parts[3],
 				sessionId: parts[0],
-				messageIdx: parts[1]
+				fileIdx: parts[1]
 			);
 		}
 
@@ -754,7 +754,8 @@ namespace Logging {
 		}
 
 		/// <summary>
-		/// Compares ordinally by session, then file index, then the remaining identity fields.
+		/// Compares ordinally by session, then licence key, then activation id; the file index is
+		/// not compared, so the files of one session and identity compare equal.
 		/// </summary>
 		private static int compareFileInfos(FileInfo fileA, FileInfo fileB) {
 			(int i0a, int i1a, int i2a) = firstThreeIndicesOf(fileA.Name, fileNameFieldSep);
@@ -769,16 +770,16 @@ namespace Logging {
 				return sessionIdDiff;
 			}
 			// ReSharper disable once ReplaceSliceWithRangeIndexer
-			ReadOnlySpan<char> fileIdxA = spanA.Slice(i1a + 1, i2a - i1a - 1);
+			ReadOnlySpan<char> licenseKeyA = spanA.Slice(i1a + 1, i2a - i1a - 1);
 			// ReSharper disable once ReplaceSliceWithRangeIndexer
-			ReadOnlySpan<char> fileIdxB = spanB.Slice(i1b + 1, i2b - i1b - 1);
-			int fileIdxDiff = fileIdxA.CompareTo(fileIdxB, StringComparison.Ordinal);
-			if(fileIdxDiff != 0) {
-				return fileIdxDiff;
+			ReadOnlySpan<char> licenseKeyB = spanB.Slice(i1b + 1, i2b - i1b - 1);
+			int licenseKeyDiff = licenseKeyA.CompareTo(licenseKeyB, StringComparison.Ordinal);
+			if(licenseKeyDiff != 0) {
+				return licenseKeyDiff;
 			}
-			ReadOnlySpan<char> restA = spanA[(i2a + 1)..];
-			ReadOnlySpan<char> restB = spanB[(i2b + 1)..];
-			return restA.CompareTo(restB, StringComparison.Ordinal);
+			ReadOnlySpan<char> activationIdA = spanA[(i2a + 1)..];
+			ReadOnlySpan<char> activationIdB = spanB[(i2b + 1)..];
+			return activationIdA.CompareTo(activationIdB, StringComparison.Ordinal);
 		}
 		
 		private static (int start0, int start1, int start2) firstThreeIndicesOf(string str, char c) {
