@@ -217,8 +217,7 @@ namespace Framework
                 string expirationDate = licenseVm.Licensing.CurrentLicenseExpiration;
                 bool isTrial = licenseVm.Licensing.CurrentLicenseIsTrial;
 
-                LicenseInfo result = new LicenseInfo(licenseKey, activationId, name, email, expirationDate, isTrial);
-                return result;
+                return new LicenseInfo(licenseKey, activationId, name, email, expirationDate, isTrial);
             }
         }
         

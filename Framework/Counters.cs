@@ -17,8 +17,7 @@ namespace Framework
         {
             // The first increment of a name stores 1; later increments are applied atomically per
             // key.
-            int newVal = map.AddOrUpdate( counterName, 1, (_, n) => n + 1 );
-            return newVal;
+            return map.AddOrUpdate( counterName, 1, (_, n) => n + 1 );
         }
 
 

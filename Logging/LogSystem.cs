@@ -178,8 +178,7 @@ namespace Logging {
 			Hooks hooks = new Hooks(
 				produceTargetFileName: () => {
 					lock(syncRoot) {
-						int nextFileNumber = lastFileNumber + 1;
-						lastFileNumber = nextFileNumber;
+						lastFileNumber++;
 						// The name is read under syncRoot with the identity current when a file is
 						// opened, so ChangeIdentity only affects files opened afterwards. For
 						// example, session "abc", index 3 and no identity give
@@ -356,7 +355,7 @@ namespace Logging {
 					// nothing has been sent.
 					int avgMs = numLogTransmissions == 0
 						? 0
-						: (int) ((double) totalTransmissionMs / numLogTransmissions);
+						: totalTransmissionMs / numLogTransmissions;
 
 					return (initialTransmissionMs: initialTransmissionMs,
 							numTransmissions: numLogTransmissions,
@@ -704,7 +703,7 @@ namespace Logging {
 							if(response.IsSuccessStatusCode) {
 								Debug.WriteLine($"http call took {stopwatch.ElapsedMilliseconds} ms");
 								return (int)stopwatch.ElapsedMilliseconds;
-							} else if(response.StatusCode >= (System.Net.HttpStatusCode) 400 && response.StatusCode < (System.Net.HttpStatusCode) 500) {
+							} else if(response.StatusCode >= System.Net.HttpStatusCode.BadRequest && response.StatusCode < System.Net.HttpStatusCode.InternalServerError) {
 								throw new InvalidOperationException($"received status code {response.StatusCode}");
 							}
 						}
