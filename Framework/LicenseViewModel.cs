@@ -241,10 +241,9 @@ namespace Framework
         void onLicensingWorkflowCompleted( bool firstKeyInstalled )
         {
             activeKey = licensingVM.ActiveLicenseKey;
-            // Non-short-circuit '&', but both operands are plain bools, so it behaves like '&&'.
             // Only the first key install in ShowOnFirstKeyInstall mode moves on to the telemetry
             // page; every other outcome closes the dialog.
-            if( telemetryMode == TelemetryPromptModes.ShowOnFirstKeyInstall & firstKeyInstalled )
+            if( telemetryMode == TelemetryPromptModes.ShowOnFirstKeyInstall && firstKeyInstalled )
             {
                 IsLicenseKeyScreenVisible = false;
                 IsTelemetryScreenVisible = true;
