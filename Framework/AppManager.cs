@@ -245,9 +245,9 @@ namespace Framework
 
             public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
             {
-                (int major, int minor, int pathch) = Native.GetOSVersion();
+                (int major, int minor, int patch) = Native.GetOSVersion();
                 string osVersion = $"{major}.{minor}";
-                string osFullVersion = $"{major}.{minor}.{pathch}";
+                string osFullVersion = $"{major}.{minor}.{patch}";
                 bool is64bit = Environment.Is64BitOperatingSystem;
                 (int initialMs, int numTransmissions, int averageMs, int maxMs) = app.logSystem.TransmissionStats;
 

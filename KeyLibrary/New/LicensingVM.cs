@@ -356,8 +356,8 @@ namespace KeyLibrary.New
                 goToEnterAKey(defaultHeader, defaultInstructions, null, true);
                 return;
             }
-            var reads = decoded.Split(',');
-            if (reads.Length == 0)
+            var fields = decoded.Split(',');
+            if (fields.Length == 0)
             {
                 logger.Error("key file has no lines");
                 goToEnterAKey(defaultHeader, defaultInstructions, null, true);
@@ -366,7 +366,7 @@ namespace KeyLibrary.New
             LicenseKey key;
             try
             {
-                key = new LicenseKey(reads[0]);
+                key = new LicenseKey(fields[0]);
             }
             catch (BadKeyException e)
             {
@@ -393,9 +393,9 @@ namespace KeyLibrary.New
             var now = dependencies.NowUtc;
             // Missing trailing fields read as null. A file written with only the raw key yields no
             // activation id, name or email.
-            var storedName = reads.Length >= 3 ? reads[2] : null;
-            var storedEmail = reads.Length >= 4 ? reads[3] : null;
-            var activationId = reads.Length >= 2 ? reads[1] : null;
+            var storedName = fields.Length >= 3 ? fields[2] : null;
+            var storedEmail = fields.Length >= 4 ? fields[3] : null;
+            var activationId = fields.Length >= 2 ? fields[1] : null;
             // For expired keys, trials and non-subscription licenses ask for a new key, while
             // subscriptions try auto-renewal first.
             if (key.Expiration != null && key.Expiration < now)
@@ -939,14 +939,14 @@ namespace KeyLibrary.New
             EnterACodeError = error;
             if (pullFromClipboard)
             {
-                var cb = dependencies.ReadClipboard()?.Trim();
-                if (cb != null)
+                var clipboard = dependencies.ReadClipboard()?.Trim();
+                if (clipboard != null)
                 {
                     var now = dependencies.NowUtc;
 
                     try
                     {
-                        var code = new ActivationCode(cb);
+                        var code = new ActivationCode(clipboard);
                         // Only codes whose key has no expiration or is not yet expired are
                         // prefilled. Failures leave CodeEntry unchanged.
                         if (code.LicenseKey.Expiration == null || code.LicenseKey.Expiration >= now)
