@@ -464,10 +464,10 @@ namespace Logging {
 					seenFileNames.Add(fileName);
 					numActiveFiles++;
 					
-					if(activeSessionFiles.TryGetValue(fileName, out DateTime filePathCreationTime)) {
-						// Every file has been seen unchanged for more than one hourly roll (60.2
-						// minutes). Files are timed from when this loop first saw them.
-						if(curTime - filePathCreationTime >= testInterval) {
+					if(activeSessionFiles.TryGetValue(fileName, out DateTime firstSeenTime)) {
+						// A file is stale once this loop has seen it for more than one hourly roll
+						// (60.2 minutes).
+						if(curTime - firstSeenTime >= testInterval) {
 							numStaleFiles++;
 						}
 					} else {
